@@ -1,0 +1,15 @@
+// Stand-in for Photon Realtime, offline only: the options of a raised event.
+namespace Photon.Realtime
+{
+    public enum ReceiverGroup
+    {
+        Others,
+        All,
+        MasterClient
+    }
+
+    public class RaiseEventOptions
+    {
+        public ReceiverGroup Receivers;
+    }
+}
