@@ -269,6 +269,7 @@ public static class GameFlow
         Gun gun = gunObject.AddComponent<Gun>();
         gunObject.AddComponent<GunAmmo>();
         gun.player = player;
+        gun.spread = Gun.BaseSpread;
 
         player.data = data;
         data.view = view;

@@ -28,6 +28,7 @@ public class Gun : MonoBehaviour
     public const float BaseCooldown = 0.3f;    // seconds between shots at attackSpeed 1, defaultCooldown 1
     public const float BurstInterval = 0.1f;   // seconds between bursts (plus timeBetweenBullets)
     public const float SpreadDegrees = 90f;    // spread 1 scatters up to ±90°
+    public const float BaseSpread = 0.005f;    // a player's gun scatters a little (±0.45°)
 
     // Multipliers (1 = neutral)
     public float damage = 1f;
@@ -226,7 +227,8 @@ public class Gun : MonoBehaviour
     {
         damage = bulletDamageMultiplier = attackSpeed = defaultCooldown = projectileSpeed = 1f;
         multiplySpread = projectileSize = knockback = recoil = bodyRecoil = 1f;
-        spread = evenSpread = percentageDamage = slow = explodeNearEnemyDamage = explodeNearEnemyRange = 0f;
+        spread = BaseSpread;
+        evenSpread = percentageDamage = slow = explodeNearEnemyDamage = explodeNearEnemyRange = 0f;
         timeBetweenBullets = reloadTimeAdd = 0f;
         numberOfProjectiles = 1;
         bursts = reflects = ammo = 0;

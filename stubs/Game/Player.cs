@@ -37,7 +37,7 @@ public class Player : MonoBehaviour
 
     /// <summary>
     /// Stand-in helper: base values again through Gun, GunAmmo, Block and CharacterStatModifiers
-    /// ResetStats (the last also restores max health, health at most max, jumps). Cards stay held.
+    /// ResetStats (the last also restores max health, health keeping its share of it, jumps). Cards stay held.
     /// </summary>
     public void ResetStats()
     {
@@ -250,8 +250,9 @@ public class CharacterStatModifiers : MonoBehaviour
         remainingRespawns = 0;
         CharacterData data = GetComponent<CharacterData>();
         if (data == null) return;
+        float fraction = data.maxHealth > 0f ? data.health / data.maxHealth : 1f;   // health keeps its share of max health
         data.maxHealth = CharacterData.BaseHealth;
-        data.health = Mathf.Min(data.health, data.maxHealth);
+        data.health = data.maxHealth * fraction;
         data.jumps = CharacterData.BaseJumps;
         data.currentJumps = Mathf.Min(data.currentJumps, data.jumps);
     }

@@ -79,7 +79,8 @@ public class SpawnedAttack : MonoBehaviour
 /// <summary>
 /// Tests, after MoveTransform moved it, the path since the last frame against colliders: players (not
 /// those in playersHit, not dead, not IgnoreCollision pairs with this bullet's colliders) and anything else
-/// (walls, floor). Other projectiles are not hit.
+/// (walls, floor). Other projectiles are not hit. Any hit: RayHitEffects, then a player blocks or takes
+/// the damage, then the objectsToSpawn effects go off at the point (an unblocked player hit too).
 /// </summary>
 public class ProjectileHit : MonoBehaviour
 {
@@ -149,12 +150,18 @@ public class ProjectileHit : MonoBehaviour
 
     private void Hit(Collider2D collider, Vector2 point, Vector2 normal, Vector2 direction)
     {
-        // Hit effects first (highest priority first); doNotReturn means an effect took the bullet over.
+        // Hit effects first (highest priority first); doNotReturn means an effect took the bullet over:
+        // the later effects are skipped, the objectsToSpawn still go off at the point.
         var info = new HitInfo { transform = collider.transform, point = point, normal = normal, collider = collider };
         RayHitEffect[] effects = GetComponents<RayHitEffect>();
         Array.Sort(effects, (a, b) => b.priority.CompareTo(a.priority));
         foreach (RayHitEffect effect in effects)
-            if (effect != null && effect.enabled && effect.DoHitEffect(info) == HasToReturn.doNotReturn) return;
+            if (effect != null && effect.enabled && effect.DoHitEffect(info) == HasToReturn.doNotReturn)
+            {
+                SpawnEffects(point, normal);
+                Remove();
+                return;
+            }
 
         Player target = collider.GetComponentInParent<Player>();
         if (target != null)

@@ -72,6 +72,7 @@ internal static class GameAssets
         var pact = new GameObject("Demonic Pact Explosion");
         pact.AddComponent<SpawnedAttack>();
         SetExplosion(pact.AddComponent<Explosion>(), 20f, 3f);
+        pact.AddComponent<ParticleSystem>();
         EngineLoop.MakeAsset(pact);
         MakeGunCard("Demonic pact", pact);
 

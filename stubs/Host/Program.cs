@@ -57,25 +57,31 @@ internal static class Program
                 return;
             case "battle":
                 GameFlow.StartBattle();
-                // Runs until the battle starts, or until the screen shows something that waits for a player.
-                EngineLoop.RunUntil(() => !GameFlow.Busy || ScreenChanged(), 600f);
+                // Runs until the battle starts, or while the picker waits for a player.
+                Frames(GameFlow.HookTimeout, () => !GameFlow.Busy || Waiting());
                 return;
             case "wait":
-                EngineLoop.Run(Number(words, 1));
+                Frames(Number(words, 1), () => false);
                 return;
             case "show":
                 Show();
                 return;
             case "press":
-                if (words.Length < 2) break;
+                string name = words.Length > 1 ? words[1] : "";
                 KeyCode key;
-                if (words[1] == "Left") key = KeyCode.LeftArrow;
-                else if (words[1] == "Right") key = KeyCode.RightArrow;
-                else if (words[1].Length == 1 && words[1][0] >= '1' && words[1][0] <= '7') key = KeyCode.Alpha1 + (words[1][0] - '1');
+                if (name == "Left") key = KeyCode.LeftArrow;
+                else if (name == "Right") key = KeyCode.RightArrow;
+                else if (name.Length == 1 && name[0] >= '1' && name[0] <= '7') key = KeyCode.Alpha1 + (name[0] - '1');
                 else { Console.WriteLine("Press 1-7, Left or Right."); return; }
                 GUI.PressKey(key);
                 EngineLoop.RunFrame();
-                if (GameFlow.Busy) EngineLoop.RunUntil(() => !GameFlow.Busy || ScreenChanged(), 600f);
+                // After a choice the pick end runs on until the battle starts or a picker waits again; then one
+                // frame more, so that the notices it sent show.
+                if (GameFlow.Busy && !Waiting())
+                {
+                    Frames(GameFlow.HookTimeout, () => !GameFlow.Busy || Waiting());
+                    EngineLoop.RunFrame();
+                }
                 return;
         }
         Player player = words.Length > 1 ? PlayerArg(words) : null;
@@ -121,14 +127,38 @@ internal static class Program
             CharacterData data = player.data;
             List<string> names = data.currentCards.ConvertAll(c => c.cardName);
             Console.WriteLine("Player " + player.playerID + " (team " + player.teamID + ") at " + player.transform.position
-                + (data.dead ? " dead" : "") + ": health " + data.health + "/" + data.maxHealth
+                + (data.dead ? " dead" : "") + ": health " + Fmt(data.health) + "/" + Fmt(data.maxHealth)
                 + "; cards: " + (names.Count == 0 ? "none" : string.Join(", ", names)));
+            Gun gun = data.weaponHandler.gun;
+            GunAmmo ammo = gun.GetComponentInChildren<GunAmmo>();
+            Console.WriteLine("  damage " + Fmt(gun.damage * gun.bulletDamageMultiplier) + ", attack speed " + Fmt(gun.attackSpeed * gun.defaultCooldown)
+                + ", reload time " + Fmt(ammo.ReloadDuration()) + " s, spread " + Fmt(gun.spread * gun.multiplySpread)
+                + ", projectile speed " + Fmt(gun.projectileSpeed) + ", max ammo " + ammo.maxAmmo
+                + ", movement speed " + Fmt(data.stats.movementSpeed) + ", jump " + Fmt(data.stats.jump) + ", jumps " + data.jumps
+                + ", block cooldown " + Fmt(data.block.Cooldown()) + " s");
         }
+        foreach (ProjectileHit bullet in UnityEngine.Object.FindObjectsOfType<ProjectileHit>())
+            Console.WriteLine("Bullet of Player " + bullet.ownPlayer.playerID + " at " + bullet.transform.position + ": speed "
+                + Fmt(bullet.GetComponent<MoveTransform>().velocity.magnitude) + ", damage " + Fmt(bullet.damage));
     }
 
-    private static bool ScreenChanged()
+    private static string Fmt(float value)
     {
-        return string.Join("\n", GUI.Texts) != string.Join("\n", screen) && GUI.Texts.Count > 0;
+        return value.ToString("0.####", CultureInfo.InvariantCulture);
+    }
+
+    // Whether the screen shows buttons, as the picker does while it waits for a player.
+    private static bool Waiting()
+    {
+        foreach (string text in GUI.Texts)
+            if (GUI.ButtonRect(text) != null) return true;
+        return false;
+    }
+
+    // Runs frames until done() or seconds of game time passed, printing each new screen text.
+    private static void Frames(float seconds, Func<bool> done)
+    {
+        EngineLoop.RunUntil(() => { PrintScreen(); return done(); }, seconds);
     }
 
     private static void PrintScreen()

@@ -56,6 +56,7 @@ namespace UnityEngine
             try
             {
                 Pass(Message.OnGUI);
+                if (GUI.Repaint()) Pass(Message.OnGUI);
             }
             finally
             {

@@ -82,6 +82,7 @@ namespace UnityEngine
         public static int depth { get; set; }
 
         static readonly Queue<Event> pending = new Queue<Event>();
+        static bool hadInput;
         static List<string> passTexts = new List<string>();
         static Dictionary<string, Rect> passButtons = new Dictionary<string, Rect>();
         static List<string> texts = new List<string>();
@@ -109,11 +110,25 @@ namespace UnityEngine
         // Called by the frame loop around the OnGUI pass: one queued input per pass, else a Repaint event.
         internal static void BeginFrame()
         {
+            BeginPass(pending.Count > 0 ? pending.Dequeue() : new Event { type = EventType.Repaint });
+        }
+
+        // After a pass that had an input: true, and a Repaint pass follows (as in Unity); the screen shows what it draws.
+        internal static bool Repaint()
+        {
+            if (!hadInput) return false;
+            BeginPass(new Event { type = EventType.Repaint });
+            return true;
+        }
+
+        static void BeginPass(Event e)
+        {
             passTexts = new List<string>();
             passButtons = new Dictionary<string, Rect>();
             matrix = Matrix4x4.identity;
             enabled = true;
-            Event.current = pending.Count > 0 ? pending.Dequeue() : new Event { type = EventType.Repaint };
+            hadInput = e.type != EventType.Repaint;
+            Event.current = e;
         }
 
         internal static void EndFrame()
