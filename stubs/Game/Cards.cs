@@ -59,7 +59,7 @@ public class ApplyCardStats : MonoBehaviour
     {
         CharacterData data = player.data;
         Gun gun = data.weaponHandler != null ? data.weaponHandler.gun : null;
-        GunAmmo gunAmmo = gun != null ? gun.GetComponentInChildren<GunAmmo>() : null;
+        GunAmmo gunAmmo = gun != null ? gun.GetComponentInChildren<GunAmmo>(true) : null;
         Gravity gravity = player.GetComponent<Gravity>();
         Block block = data.block;
         CharacterStatModifiers stats = data.stats;

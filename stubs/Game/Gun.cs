@@ -263,7 +263,7 @@ public class Gun : MonoBehaviour
             all.AddRange(card.objectsToSpawn);
             objectsToSpawn = all.ToArray();
         }
-        GunAmmo gunAmmo = GetComponentInChildren<GunAmmo>();
+        GunAmmo gunAmmo = GetComponentInChildren<GunAmmo>(true);
         if (gunAmmo != null && card.ammo != 0) gunAmmo.AddMaxAmmo(card.ammo);
     }
 }

@@ -45,7 +45,7 @@ public class Player : MonoBehaviour
         if (gun != null)
         {
             gun.ResetStats();
-            GunAmmo ammo = gun.GetComponentInChildren<GunAmmo>();
+            GunAmmo ammo = gun.GetComponentInChildren<GunAmmo>(true);
             if (ammo != null) ammo.ResetStats();
         }
         if (data.block != null) data.block.ResetStats();
@@ -211,6 +211,7 @@ public class HealthHandler : Damagable
             respawn = null;
         }
         if (!gameObject.activeSelf) gameObject.SetActive(true);
+        if (d.dead || isRespawning) Debug.Log("[Game] " + gameObject.name + " revived");
         d.dead = false;
         d.isPlaying = true;
         isRespawning = false;

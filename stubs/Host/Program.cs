@@ -130,7 +130,7 @@ internal static class Program
                 + (data.dead ? " dead" : "") + ": health " + Fmt(data.health) + "/" + Fmt(data.maxHealth)
                 + "; cards: " + (names.Count == 0 ? "none" : string.Join(", ", names)));
             Gun gun = data.weaponHandler.gun;
-            GunAmmo ammo = gun.GetComponentInChildren<GunAmmo>();
+            GunAmmo ammo = gun.GetComponentInChildren<GunAmmo>(true);
             Console.WriteLine("  damage " + Fmt(gun.damage * gun.bulletDamageMultiplier) + ", attack speed " + Fmt(gun.attackSpeed * gun.defaultCooldown)
                 + ", reload time " + Fmt(ammo.ReloadDuration()) + " s, spread " + Fmt(gun.spread * gun.multiplySpread)
                 + ", projectile speed " + Fmt(gun.projectileSpeed) + ", max ammo " + ammo.maxAmmo

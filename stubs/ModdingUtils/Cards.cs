@@ -21,7 +21,7 @@ namespace ModdingUtils.Utils
         {
             var data = player.data;
             var gun = data.weaponHandler.gun;
-            var gunAmmo = gun.GetComponentInChildren<GunAmmo>();
+            var gunAmmo = gun.GetComponentInChildren<GunAmmo>(true);
             var gravity = player.GetComponent<Gravity>();
             var held = data.currentCards.ToArray();
             var removed = new HashSet<int>();
