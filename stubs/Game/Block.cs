@@ -9,10 +9,7 @@ public class BlockTrigger
     public enum BlockTriggerType
     {
         Default,
-        None,
-        ShieldCharge,
-        Echo,
-        Empower
+        Echo
     }
 }
 
@@ -46,7 +43,6 @@ public class Block : MonoBehaviour
 
     private void Awake()
     {
-        objectsToSpawn = objectsToSpawn == null ? new List<GameObject>() : new List<GameObject>(objectsToSpawn);
         data = GetComponent<CharacterData>();
     }
 
@@ -68,16 +64,9 @@ public class Block : MonoBehaviour
         return cooldown * cdMultiplier + cdAdd;
     }
 
-    /// <summary>Stand-in helper: true when TryBlock would start a block now.</summary>
-    public bool IsReady()
-    {
-        return !active && counter >= Cooldown();
-    }
-
     /// <summary>Blocks when the cooldown has passed (the player's shield button).</summary>
     public void TryBlock()
     {
-        if (data == null) data = GetComponent<CharacterData>();
         if (data != null && (data.dead || !data.isPlaying)) return;
         if (active || counter < Cooldown()) return;
         RPCA_DoBlock(true, false, BlockTrigger.BlockTriggerType.Default, Vector3.zero, false);
@@ -114,7 +103,6 @@ public class Block : MonoBehaviour
 
     public void DoBlock(bool firstBlock, bool dontSetCD, BlockTrigger.BlockTriggerType triggerType, Vector3 useBlockPos, bool onlyBlockEffects)
     {
-        if (data == null) data = GetComponent<CharacterData>();
         sinceBlock = 0f;
         Vector3 position = useBlockPos == Vector3.zero ? transform.position : useBlockPos;
         if (!onlyBlockEffects && data != null)

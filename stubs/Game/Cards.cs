@@ -33,14 +33,8 @@ public class CardThemeColor
     public enum CardThemeColorType
     {
         DestructiveRed,
-        FirepowerYellow,
         DefensiveBlue,
-        TechWhite,
-        EvilPurple,
-        PoisonGreen,
-        NatureBrown,
-        ColdBlue,
-        MagicPink
+        TechWhite
     }
 }
 

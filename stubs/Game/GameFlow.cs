@@ -23,7 +23,6 @@ public static class GameFlow
     public static bool Busy { get; private set; }
 
     internal static readonly List<BoxCollider2D> Surfaces = new List<BoxCollider2D>();
-    private static bool assetsMade;
     private static int gameNumber;
 
     /// <summary>
@@ -38,11 +37,7 @@ public static class GameFlow
         EngineLoop.ClearScene();
         PlayerManager.instance.players.Clear();
         MakeArena();
-        if (!assetsMade)
-        {
-            GameAssets.Create();
-            assetsMade = true;
-        }
+        GameAssets.Create();
         if (PlayerAssigner.instance.playerPrefab == null) PlayerAssigner.instance.playerPrefab = MakePlayerPrefab();
 
         for (int i = 0; i < playerCount; i++)
@@ -158,12 +153,6 @@ public static class GameFlow
         Surfaces.Add(box);
     }
 
-    /// <summary>Stand-in helper: whether a collider is part of the arena (floor, walls).</summary>
-    internal static bool IsSurface(Collider2D collider)
-    {
-        return collider is BoxCollider2D box && Surfaces.Contains(box);
-    }
-
     private static void Bounds(BoxCollider2D box, out Vector2 min, out Vector2 max)
     {
         Vector3 scale = box.transform.lossyScale;
@@ -201,13 +190,9 @@ public static class GameFlow
         return true;
     }
 
-    /// <summary>Stand-in helper: the nearest arena surface on the segment, if any.</summary>
-    internal static bool Linecast(Vector2 from, Vector2 to, out Vector2 point, out Vector2 normal, out BoxCollider2D hit)
+    /// <summary>Stand-in helper: whether an arena surface lies on the segment.</summary>
+    internal static bool Linecast(Vector2 from, Vector2 to)
     {
-        point = to;
-        normal = Vector2.zero;
-        hit = null;
-        float best = float.MaxValue;
         Vector2 d = to - from;
         foreach (BoxCollider2D box in Surfaces)
         {
@@ -215,29 +200,20 @@ public static class GameFlow
             Vector2 min, max;
             Bounds(box, out min, out max);
             float enter = 0f, exit = 1f;
-            Vector2 n = Vector2.zero;
-            if (!Slab(from.x, d.x, min.x, max.x, new Vector2(-1f, 0f), ref enter, ref exit, ref n)) continue;
-            if (!Slab(from.y, d.y, min.y, max.y, new Vector2(0f, -1f), ref enter, ref exit, ref n)) continue;
-            if (enter >= best) continue;
-            best = enter;
-            hit = box;
-            point = from + d * enter;
-            normal = n == Vector2.zero ? (d.sqrMagnitude > 0f ? -d.normalized : Vector2.zero) : n;
+            if (Slab(from.x, d.x, min.x, max.x, ref enter, ref exit) && Slab(from.y, d.y, min.y, max.y, ref enter, ref exit)) return true;
         }
-        return hit != null;
+        return false;
     }
 
-    private static bool Slab(float start, float delta, float min, float max, Vector2 lowNormal, ref float enter, ref float exit, ref Vector2 normal)
+    private static bool Slab(float start, float delta, float min, float max, ref float enter, ref float exit)
     {
         if (Mathf.Abs(delta) < 1e-9f) return start >= min && start <= max;
         float t1 = (min - start) / delta, t2 = (max - start) / delta;
-        Vector2 n = lowNormal;
         if (t1 > t2)
         {
             float swap = t1; t1 = t2; t2 = swap;
-            n = -lowNormal;
         }
-        if (t1 > enter) { enter = t1; normal = n; }
+        if (t1 > enter) enter = t1;
         if (t2 < exit) exit = t2;
         return enter <= exit;
     }

@@ -9,12 +9,10 @@ public class ObjectsToSpawn
 {
     public GameObject effect;             // spawned where the projectile hits
     public GameObject AddToProjectile;    // attached to each projectile when it is fired
-    public float scaleFromDamage;         // 0: effect keeps its scale; 1: scaled by damage / 55
 }
 
 public class ProjectileEntry
 {
-    public GameObject objectToSpawn;
 }
 
 /// <summary>
@@ -69,7 +67,6 @@ public class Gun : MonoBehaviour
     private void Awake()
     {
         gunID = ++nextGunId;
-        if (player == null) player = GetComponentInParent<Player>();
     }
 
     private void Update()
@@ -83,27 +80,23 @@ public class Gun : MonoBehaviour
         return BaseCooldown * attackSpeed * defaultCooldown;
     }
 
-    /// <summary>
-    /// Fires when off cooldown (forceAttack skips the cooldown) and the magazine is not empty or
-    /// reloading; true when a shot started.
-    /// </summary>
-    public bool Attack(float charge = 0f, bool forceAttack = false, float damageM = 1f, bool useAmmo = true)
+    /// <summary>Fires when off cooldown and the magazine is not empty or reloading.</summary>
+    public void Attack()
     {
-        if (player == null || !isActiveAndEnabled) return false;
-        if (!forceAttack && sinceAttack < AttackCooldown()) return false;
+        if (player == null || !isActiveAndEnabled) return;
+        if (sinceAttack < AttackCooldown()) return;
         GunAmmo gunAmmo = GetComponentInChildren<GunAmmo>();
-        if (useAmmo && gunAmmo != null && !gunAmmo.CanShoot()) return false;
+        if (gunAmmo != null && !gunAmmo.CanShoot()) return;
         sinceAttack = 0f;
-        StartCoroutine(FireBurst(damageM, useAmmo));
-        return true;
+        StartCoroutine(FireBurst());
     }
 
     // One Attack: bursts × numberOfProjectiles bullets. The first bullet uses ammo; the others go through the
     // noAmmoUse path; a gun that is not its player's main gun uses the SeparateGun path (ammo per bullet).
     // Duplicate's transpiler needs exactly these three RPC calls and three OFFLINE_ calls here.
-    private IEnumerator FireBurst(float damageM, bool useAmmo)
+    private IEnumerator FireBurst()
     {
-        bool ammoUsed = !useAmmo;
+        bool ammoUsed = false;
         int burstCount = Mathf.Max(1, bursts);
         for (int burst = 0; burst < burstCount; burst++)
         {
@@ -123,16 +116,16 @@ public class Gun : MonoBehaviour
                 switch (mode)
                 {
                     case 0:
-                        if (offline) init.OFFLINE_Init(sender, i, damageM, seed);
-                        else view.RPC("RPCA_Init", RpcTarget.All, new object[] { sender, i, damageM, seed });
+                        if (offline) init.OFFLINE_Init(sender, i, 1f, seed);
+                        else view.RPC("RPCA_Init", RpcTarget.All, new object[] { sender, i, 1f, seed });
                         break;
                     case 1:
-                        if (offline) init.OFFLINE_Init_noAmmoUse(sender, i, damageM, seed);
-                        else view.RPC("RPCA_Init_noAmmoUse", RpcTarget.All, new object[] { sender, i, damageM, seed });
+                        if (offline) init.OFFLINE_Init_noAmmoUse(sender, i, 1f, seed);
+                        else view.RPC("RPCA_Init_noAmmoUse", RpcTarget.All, new object[] { sender, i, 1f, seed });
                         break;
                     default:
-                        if (offline) init.OFFLINE_Init_SeparateGun(sender, gunID, i, damageM, seed);
-                        else view.RPC("RPCA_Init_SeparateGun", RpcTarget.All, new object[] { sender, gunID, i, damageM, seed });
+                        if (offline) init.OFFLINE_Init_SeparateGun(sender, gunID, i, 1f, seed);
+                        else view.RPC("RPCA_Init_SeparateGun", RpcTarget.All, new object[] { sender, gunID, i, 1f, seed });
                         break;
                 }
             }
@@ -147,10 +140,7 @@ public class Gun : MonoBehaviour
 
     private GameObject SpawnProjectile()
     {
-        GameObject prefab = projectiles != null && projectiles.Length > 0 && projectiles[0] != null && projectiles[0].objectToSpawn != null
-            ? projectiles[0].objectToSpawn
-            : GameAssets.Projectile;
-        GameObject bullet = Instantiate(prefab);
+        GameObject bullet = Instantiate(GameAssets.Projectile);
         bullet.transform.position = transform.position;   // the player side keeps the gun at the muzzle
         return bullet;
     }
@@ -287,11 +277,6 @@ public class GunAmmo : MonoBehaviour
     {
         gun = GetComponentInParent<Gun>();
     }
-
-    public int CurrentAmmo { get { return currentAmmo; } }
-    public bool IsReloading { get { return reloading; } }
-    /// <summary>Seconds left of the current reload (0 when not reloading).</summary>
-    public float ReloadRemaining { get { return reloading ? reloadCounter : 0f; } }
 
     public float ReloadDuration()
     {

@@ -11,17 +11,6 @@ public class Player : MonoBehaviour
     public int playerID;
     public int teamID;
     public CharacterData data;
-    public Color color = Color.white;   // stand-in: the team colour SetColors picks
-
-    private static readonly Color[] TeamColors =
-    {
-        new Color(1f, 0.55f, 0.2f, 1f), new Color(0.3f, 0.6f, 1f, 1f), new Color(0.4f, 0.9f, 0.4f, 1f), new Color(0.9f, 0.4f, 0.9f, 1f)
-    };
-
-    private void Awake()
-    {
-        if (data == null) data = GetComponent<CharacterData>();
-    }
 
     // Duplicate's patch skips this for its clones, so they never register.
     private void Start()
@@ -32,7 +21,6 @@ public class Player : MonoBehaviour
 
     public void SetColors()
     {
-        color = TeamColors[((teamID % TeamColors.Length) + TeamColors.Length) % TeamColors.Length];
     }
 
     /// <summary>
@@ -85,27 +73,10 @@ public class CharacterData : MonoBehaviour
     public bool isStunned;
     public bool isSilenced;
     public float sinceGrounded;   // seconds in the air
-
-    private void Awake()
-    {
-        // A copy gets its own list (the prefab's must not be shared).
-        currentCards = currentCards == null ? new List<CardInfo>() : new List<CardInfo>(currentCards);
-        if (view == null) view = GetComponent<PhotonView>();
-        if (player == null) player = GetComponent<Player>();
-        if (healthHandler == null) healthHandler = GetComponent<HealthHandler>();
-        if (input == null) input = GetComponent<GeneralInput>();
-        if (playerVel == null) playerVel = GetComponent<PlayerVelocity>();
-        if (weaponHandler == null) weaponHandler = GetComponent<WeaponHandler>();
-        if (stats == null) stats = GetComponent<CharacterStatModifiers>();
-        if (movement == null) movement = GetComponent<PlayerMovement>();
-        if (jump == null) jump = GetComponent<PlayerJump>();
-        if (block == null) block = GetComponent<Block>();
-    }
 }
 
 public abstract class Damagable : MonoBehaviour
 {
-    public abstract void CallTakeDamage(Vector2 damage, Vector2 position, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true);
 }
 
 public class HealthHandler : Damagable
@@ -132,7 +103,7 @@ public class HealthHandler : Damagable
             Data.health = Mathf.Min(Data.maxHealth, Data.health + regeneration * Time.deltaTime);
     }
 
-    public override void CallTakeDamage(Vector2 damage, Vector2 position, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true)
+    public void CallTakeDamage(Vector2 damage, Vector2 position, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true)
     {
         DoDamage(damage, position, Color.red, damagingWeapon, damagingPlayer, false, lethal, false);
     }
@@ -324,7 +295,6 @@ public class PlayerMovement : MonoBehaviour
 
     private void Update()
     {
-        if (data == null) data = GetComponent<CharacterData>();
         if (data == null || data.dead || !data.isPlaying) return;
         GeneralInput input = data.input;
         PlayerVelocity body = data.playerVel;
@@ -358,7 +328,7 @@ public class PlayerMovement : MonoBehaviour
 
         if (act)
         {
-            if ((input.shootWasPressed || input.shootIsPressed) && gun != null && !data.isSilenced) gun.Attack(0f);
+            if ((input.shootWasPressed || input.shootIsPressed) && gun != null && !data.isSilenced) gun.Attack();
             if (input.shieldWasPressed && data.block != null) data.block.TryBlock();
         }
         if (input != null) input.shootWasPressed = input.shootWasReleased = input.jumpWasPressed = input.shieldWasPressed = false;
@@ -427,8 +397,6 @@ public class PlayerMovement : MonoBehaviour
 public class CanSeeInfo
 {
     public bool canSee;
-    public Vector2 hitPoint;
-    public float distance;
 }
 
 public class PlayerManager
@@ -448,11 +416,7 @@ public class PlayerManager
     {
         var info = new CanSeeInfo();
         if (target == null) return info;
-        Vector2 to = target.transform.position;
-        Vector2 point, normal;
-        info.canSee = !GameFlow.Linecast(from, to, out point, out normal, out _);
-        info.hitPoint = info.canSee ? to : point;
-        info.distance = (info.hitPoint - from).magnitude;
+        info.canSee = !GameFlow.Linecast(from, target.transform.position);
         return info;
     }
 }

@@ -15,7 +15,6 @@ public class HitInfo
     public Transform transform;
     public Vector2 point;
     public Vector2 normal;
-    public Collider2D collider;
 }
 
 public abstract class RayHitEffect : MonoBehaviour
@@ -48,11 +47,8 @@ public class MoveTransform : MonoBehaviour
 
 public class RayCastTrail : MonoBehaviour
 {
-    public bool wasBlocked;
-
     public void WasBlocked()
     {
-        wasBlocked = true;
     }
 }
 
@@ -96,7 +92,6 @@ public class ProjectileHit : MonoBehaviour
     public List<HealthHandler> playersHit = new List<HealthHandler>();
 
     private Vector3 lastPosition;
-    private bool started;
     private float age;
     private Collider2D[] ownColliders = new Collider2D[0];
 
@@ -114,12 +109,10 @@ public class ProjectileHit : MonoBehaviour
     {
         lastPosition = transform.position;
         ownColliders = GetComponentsInChildren<Collider2D>();
-        started = true;
     }
 
     private void LateUpdate()
     {
-        if (!started) return;
         float dt = Time.deltaTime;
         age += dt;
         sinceReflect += dt;
@@ -152,7 +145,7 @@ public class ProjectileHit : MonoBehaviour
     {
         // Hit effects first (highest priority first); doNotReturn means an effect took the bullet over:
         // the later effects are skipped, the objectsToSpawn still go off at the point.
-        var info = new HitInfo { transform = collider.transform, point = point, normal = normal, collider = collider };
+        var info = new HitInfo { transform = collider.transform, point = point, normal = normal };
         RayHitEffect[] effects = GetComponents<RayHitEffect>();
         Array.Sort(effects, (a, b) => b.priority.CompareTo(a.priority));
         foreach (RayHitEffect effect in effects)
@@ -207,8 +200,6 @@ public class ProjectileHit : MonoBehaviour
             if (entry == null || entry.effect == null) continue;
             GameObject effect = Instantiate(entry.effect);
             effect.transform.position = new Vector3(point.x + normal.x * 0.05f, point.y + normal.y * 0.05f, 0f);
-            if (entry.scaleFromDamage > 0f)
-                effect.transform.localScale *= Math.Max(0.1f, 1f + (damage / Gun.BaseDamage - 1f) * entry.scaleFromDamage);
             SpawnedAttack attack = effect.GetComponent<SpawnedAttack>();
             if (attack == null) attack = effect.AddComponent<SpawnedAttack>();
             attack.spawner = ownPlayer;
@@ -246,7 +237,6 @@ public class Explosion : MonoBehaviour
 
     public void Explode()
     {
-        if (!gameObject.scene.IsValid()) return;
         SpawnedAttack attack = GetComponentInParent<SpawnedAttack>();
         Player spawner = attack != null ? attack.spawner : null;
         float scale = Math.Abs(transform.lossyScale.x);

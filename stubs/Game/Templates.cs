@@ -16,7 +16,6 @@ public class LineEffect : MonoBehaviour
 {
     public bool loop;
     public bool useColorOverTime;
-    public float radius = 3f;
     public AnimationCurve radiusOverTime = AnimationCurve.Linear(0f, 0f, 1f, 1f);
     public Gradient colorOverTime = new Gradient();
 }

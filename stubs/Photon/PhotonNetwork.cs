@@ -34,12 +34,6 @@ namespace Photon.Pun
 
     public enum RpcTarget
     {
-        All,
-        Others,
-        MasterClient,
-        AllBuffered,
-        OthersBuffered,
-        AllViaServer,
-        AllBufferedViaServer
+        All
     }
 }

@@ -68,13 +68,9 @@ namespace Photon.Pun
         }
 
         // Offline: invokes the method of that name and argument count (any access) on each component of
-        // this GameObject at once; Others and OthersBuffered reach nobody.
+        // this GameObject at once.
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            if (target == RpcTarget.Others || target == RpcTarget.OthersBuffered)
-            {
-                return;
-            }
             parameters = parameters ?? new object[0];
             bool found = false;
             foreach (var component in GetComponents<MonoBehaviour>())

@@ -3,9 +3,7 @@ namespace Photon.Realtime
 {
     public enum ReceiverGroup
     {
-        Others,
-        All,
-        MasterClient
+        Others
     }
 
     public class RaiseEventOptions

@@ -8,10 +8,6 @@ namespace Sonigon
     {
         public string name;
 
-        public SoundEvent()
-        {
-        }
-
         public SoundEvent(string name)
         {
             this.name = name;

@@ -16,8 +16,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => attachedObject.GetComponent<T>();
 
-        public Component GetComponent(System.Type type) => attachedObject.GetComponent(type);
-
         public T[] GetComponents<T>() => attachedObject.GetComponents<T>();
 
         public T GetComponentInChildren<T>() => attachedObject.GetComponentInChildren<T>(false);

@@ -45,7 +45,7 @@ namespace UnityEngine
             if (routine == null) return null;
             if (!owner.gameObject.activeInHierarchy)
             {
-                Engine.Log("Coroutine couldn't be startSent because the game object '" + owner.name + "' is inactive!");
+                Engine.Log("Coroutine couldn't be started because the game object '" + owner.name + "' is inactive!");
                 return null;
             }
             var co = new Coroutine(owner, routine);

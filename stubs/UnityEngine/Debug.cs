@@ -9,13 +9,9 @@ namespace UnityEngine
         // Stand-in only: every logged line, prefix included, in order (tests may read or clear it).
         public static readonly List<string> Lines = new List<string>();
 
-        // Stand-in only: false keeps the lines out of the console (they are still collected).
-        public static bool Echo = true;
-
         public static void Log(object message) => Write("[Info] ", message);
         public static void LogWarning(object message) => Write("[Warning] ", message);
         public static void LogError(object message) => Write("[Error] ", message);
-        public static void LogException(Exception exception) => Write("[Exception] ", exception);
 
         static void Write(string prefix, object message)
         {
@@ -24,7 +20,7 @@ namespace UnityEngine
             {
                 Lines.Add(line);
             }
-            if (Echo) Console.Out.WriteLine(line);
+            Console.Out.WriteLine(line);
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): the frame loop and the messageMethods it sends (Awake, Start, Update...). Not the real engine.
+// Stand-in for the Unity engine (UnityEngine): the frame loop and the messages it sends (Awake, Start, Update...). Not the real engine.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -101,7 +101,7 @@ namespace UnityEngine
             }
         }
 
-        // Turns a hierarchy into an asset template: out of the scene, no messageMethods, survives ClearScene,
+        // Turns a hierarchy into an asset template: out of the scene, no messages, survives ClearScene,
         // found only by Resources.FindObjectsOfTypeAll, scene.IsValid() false. Instantiate makes live copies.
         // Build it inactive (or call this right after creating the root): AddComponent on an active object runs Awake at once.
         public static void MakeAsset(GameObject go)

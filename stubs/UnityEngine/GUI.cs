@@ -6,20 +6,17 @@ namespace UnityEngine
 {
     public enum EventType
     {
-        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6,
-        Repaint = 7, Layout = 8, Ignore = 11, Used = 12,
+        MouseDown = 0, KeyDown = 4, Repaint = 7, Used = 12,
     }
 
-    // Unity's values: Alpha0..Alpha9 and A..Z are consecutive.
+    // Unity's values: Alpha1..Alpha7 are consecutive.
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
+        Alpha1 = 49, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7,
+        RightArrow = 275, LeftArrow = 276,
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None }
 
     public class Event
     {
@@ -31,8 +28,6 @@ namespace UnityEngine
         public Vector2 mousePosition;
 
         public void Use() { type = EventType.Used; }
-
-        public override string ToString() => "Event:" + type + (type == EventType.KeyDown ? " " + keyCode : "");
     }
 
     public static class Cursor
@@ -41,16 +36,14 @@ namespace UnityEngine
         public static CursorLockMode lockState { get; set; }
     }
 
-    // Stand-in: the size is settable.
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public class GUIStyle
     {
-        public string name = "";
         public int fontSize;
         public bool wordWrap;
         public bool richText = true;
@@ -60,7 +53,6 @@ namespace UnityEngine
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
-            name = other.name;
             fontSize = other.fontSize;
             wordWrap = other.wordWrap;
             richText = other.richText;
@@ -69,14 +61,13 @@ namespace UnityEngine
 
     public class GUISkin : Object
     {
-        public GUIStyle box = new GUIStyle { name = "box" };
-        public GUIStyle label = new GUIStyle { name = "label", wordWrap = true };
-        public GUIStyle button = new GUIStyle { name = "button" };
+        public GUIStyle label = new GUIStyle { wordWrap = true };
+        public GUIStyle button = new GUIStyle();
     }
 
     public static class GUI
     {
-        public static GUISkin skin { get; set; } = new GUISkin { name = "Default Skin" };
+        public static GUISkin skin { get; } = new GUISkin { name = "Default Skin" };
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
@@ -144,10 +135,7 @@ namespace UnityEngine
         }
 
         public static void Box(Rect position, string text) => Record(text);
-        public static void Box(Rect position, string text, GUIStyle style) => Record(text);
-        public static void Label(Rect position, string text) => Record(text);
         public static void Label(Rect position, string text, GUIStyle style) => Record(text);
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
 
         // True for a pending click inside the rect (mapped through GUI.matrix); the click is then used up.
         public static bool Button(Rect position, string text, GUIStyle style)

@@ -37,10 +37,6 @@ namespace UnityEngine
         internal SceneKind sceneKind;
         Transform tr;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(typeof(Transform), name)
         {
         }
@@ -55,7 +51,7 @@ namespace UnityEngine
             }
         }
 
-        // A bare object: no components besides its transform, no messageMethods.
+        // A bare object: no components besides its transform, no messages.
         internal GameObject(Type transformType, string name)
         {
             objectName = name ?? "";
@@ -108,15 +104,13 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
-            if (componentType == typeof(RectTransform) && !(tr is RectTransform)) ReplaceTransform();
-            if (typeof(Transform).IsAssignableFrom(componentType)) return tr;
             var c = Attach(componentType);
             c.OnAttached();
             if (c is Behaviour b && activeInHierarchy && !b.wasDestroyed) b.RunAwakeAndEnable();
             return c;
         }
 
-        // Creates and attaches a component without messageMethods.
+        // Creates and attaches a component without messages.
         internal Component Attach(Type type)
         {
             var c = (Component)NewInstance(type);
@@ -126,28 +120,6 @@ namespace UnityEngine
             return c;
         }
 
-        void ReplaceTransform()
-        {
-            var old = tr;
-            var rt = (RectTransform)NewInstance(typeof(RectTransform));
-            rt.attachedObject = this;
-            rt.localPosition = old.localPosition;
-            rt.localRotation = old.localRotation;
-            rt.localScale = old.localScale;
-            rt.parentTransform = old.parentTransform;
-            if (old.parentTransform != null)
-            {
-                var siblings = old.parentTransform.children;
-                siblings[siblings.IndexOf(old)] = rt;
-            }
-            rt.children.AddRange(old.children);
-            foreach (var child in rt.children) child.parentTransform = rt;
-            old.children.Clear();
-            old.wasDestroyed = true;
-            components[components.IndexOf(old)] = rt;
-            tr = rt;
-        }
-
         public T GetComponent<T>()
         {
             foreach (var c in components)
@@ -155,15 +127,6 @@ namespace UnityEngine
                 if (c is T t) return t;
             }
             return default;
-        }
-
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in components)
-            {
-                if (type.IsInstanceOfType(c)) return c;
-            }
-            return null;
         }
 
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();

@@ -12,14 +12,7 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
+        DontUnloadUnusedAsset = 32
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -60,8 +53,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-
-        public static implicit operator bool(Object o) => !IsNull(o);
 
         // ---- destroying ----
 
@@ -133,29 +124,15 @@ namespace UnityEngine
 
         // ---- Instantiate: copies a whole hierarchy ----
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
+        public static T Instantiate<T>(T original) where T : Object => Clone(original, null);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => Clone(original, null, (position, rotation));
-
-        static T Clone<T>(T original, Transform parent, (Vector3, Quaternion)? pose) where T : Object
+        static T Clone<T>(T original, Transform parent) where T : Object
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             var source = original as GameObject ?? (original as Component)?.gameObject;
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-            if (source == null)
-            {
-                // A plain Object (material, texture...): a field-wise copy.
-                var plain = (Object)NewInstance(original.GetType());
-                map[original] = plain;
-                plain.objectName = original.objectName + "(Clone)";
-                plain.hideFlags = original.hideFlags;
-                CopyFields(original, plain, map, 0);
-                return (T)plain;
-            }
-
             var root = CopyTree(source, map);
             foreach (var pair in map.ToArray())
             {
@@ -172,11 +149,6 @@ namespace UnityEngine
             {
                 rt.localPosition = source.transform.position;
                 rt.localRotation = source.transform.rotation;
-            }
-            if (pose.HasValue)
-            {
-                rt.position = pose.Value.Item1;
-                rt.rotation = pose.Value.Item2;
             }
             if (root.activeInHierarchy) GameObject.Activate(root);
             return (T)map[original];

@@ -9,7 +9,6 @@ namespace UnityEngine
     public abstract class Collider2D : Behaviour
     {
         public Vector2 offset;
-        public bool isTrigger;
 
         internal Vector2 WorldCenter
         {
@@ -27,8 +26,6 @@ namespace UnityEngine
         // fraction of the segment travelled. A segment starting inside hits at once (fraction 0), its normal
         // opposite to the segment, as in Unity.
         public abstract bool Linecast(Vector2 from, Vector2 to, out Vector2 point, out Vector2 normal, out float fraction);
-
-        public bool OverlapPoint(Vector2 point) => OverlapCircle(point, 0f);
 
         protected static bool StartInside(Vector2 from, Vector2 to, out Vector2 point, out Vector2 normal, out float fraction)
         {
@@ -143,12 +140,11 @@ namespace UnityEngine
         static (Collider2D, Collider2D) Pair(Collider2D a, Collider2D b) => a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a);
 
         // Pairs the game's hit tests skip; unordered.
-        public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true)
+        public static void IgnoreCollision(Collider2D collider1, Collider2D collider2)
         {
             if (collider1 == null || collider2 == null) return;
             if (ignored.Count > 4096) ignored.RemoveWhere(p => p.Item1 == null || p.Item2 == null);
-            if (ignore) ignored.Add(Pair(collider1, collider2));
-            else ignored.Remove(Pair(collider1, collider2));
+            ignored.Add(Pair(collider1, collider2));
         }
 
         public static bool GetIgnoreCollision(Collider2D collider1, Collider2D collider2) =>

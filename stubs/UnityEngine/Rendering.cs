@@ -5,9 +5,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Bilinear = 1 }
 
     public class Shader : Object
     {
@@ -28,11 +28,7 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Shader shader;
-        public Color color = Color.white;
-        public Texture mainTexture;
-
-        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
+        public Material(Shader shader) { name = shader != null ? shader.name : ""; }
     }
 
     public class Mesh : Object
@@ -49,13 +45,10 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public TextureFormat format { get; private set; }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
         }
 
         public bool Reinitialize(int width, int height)
@@ -64,8 +57,6 @@ namespace UnityEngine
             this.height = height;
             return true;
         }
-
-        internal void SetFormat(TextureFormat value) { format = value; }
     }
 
     public static class ImageConversion
@@ -83,11 +74,8 @@ namespace UnityEngine
             int width = ReadInt(data, 16), height = ReadInt(data, 20);
             if (width <= 0 || height <= 0) return false;
             tex.Reinitialize(width, height);
-            tex.SetFormat(TextureFormat.RGBA32);
             return true;
         }
-
-        public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
         static int ReadInt(byte[] d, int at) => (d[at] << 24) | (d[at + 1] << 16) | (d[at + 2] << 8) | d[at + 3];
     }
@@ -96,21 +84,16 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; } // in pixels, as in Unity
-        public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite
         {
             texture = texture,
             rect = rect,
-            pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-            pixelsPerUnit = pixelsPerUnit,
         };
     }
 
     public abstract class Renderer : Component
     {
-        public bool enabled = true;
         public Material[] sharedMaterials = new Material[0];
         public int sortingLayerID;
         public int sortingOrder;
@@ -119,12 +102,6 @@ namespace UnityEngine
         {
             get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
             set => sharedMaterials = value == null ? new Material[0] : new[] { value };
-        }
-
-        public Material material
-        {
-            get => sharedMaterial;
-            set => sharedMaterial = value;
         }
     }
 
@@ -176,8 +153,6 @@ namespace UnityEngine
             if (index < 0 || index >= positions.Length) throw new IndexOutOfRangeException("LineRenderer.SetPosition index out of bounds");
             positions[index] = position;
         }
-
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public class TrailRenderer : ColoredLineRenderer
@@ -213,7 +188,7 @@ namespace UnityEngine
         public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
 
-    // Evaluated piecewise linearly between keys (exact for Linear and Constant curves).
+    // Keeps its keys, in time order.
     [Serializable]
     public class AnimationCurve
     {
@@ -225,28 +200,10 @@ namespace UnityEngine
             Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time));
         }
 
-        public int length => keys.Length;
-
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
 
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
-
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (time <= keys[i].time)
-                {
-                    var a = keys[i - 1];
-                    var b = keys[i];
-                    return b.time > a.time ? a.value + (b.value - a.value) * (time - a.time) / (b.time - a.time) : b.value;
-                }
-            }
-            return keys[keys.Length - 1].value;
-        }
     }
 
     public struct GradientColorKey
@@ -272,17 +229,7 @@ namespace UnityEngine
         [SerializeField] GradientColorKey[] colors = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         [SerializeField] GradientAlphaKey[] alphas = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
-        public GradientColorKey[] colorKeys
-        {
-            get => (GradientColorKey[])colors.Clone();
-            set => SetKeys(value, alphas);
-        }
-
-        public GradientAlphaKey[] alphaKeys
-        {
-            get => (GradientAlphaKey[])alphas.Clone();
-            set => SetKeys(colors, value);
-        }
+        public GradientAlphaKey[] alphaKeys => (GradientAlphaKey[])alphas.Clone();
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
@@ -331,29 +278,23 @@ namespace UnityEngine
         }
     }
 
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Box, Circle = 10, Edge = 12, Rectangle = 18 }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemShapeType { Cone = 2, Circle = 10 }
 
-    // Emits nothing; keeps its settings and whether it plays. Module setters write through to the system,
+    // Emits nothing; keeps its settings. Module setters write through to the system,
     // so settings made through a copied module stick, as in Unity.
     public class ParticleSystem : Component
     {
-        [SerializeField] bool playing;
-        [SerializeField] bool playOnAwake = true;
         [SerializeField] MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f;
         [SerializeField] MinMaxGradient startColor = Color.white;
         [SerializeField] ParticleSystemSimulationSpace simulationSpace;
-        [SerializeField] bool shapeEnabled = true;
         [SerializeField] ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
         [SerializeField] float shapeRadius = 1f;
-        [SerializeField] bool emissionEnabled = true;
         [SerializeField] MinMaxCurve rateOverTime = 10f;
         [SerializeField] bool velocityEnabled;
         [SerializeField] ParticleSystemSimulationSpace velocitySpace;
-        [SerializeField] MinMaxCurve velocityX = 0f, velocityY = 0f, velocityZ = 0f;
+        [SerializeField] MinMaxCurve velocityY = 0f;
         [SerializeField] bool sizeEnabled;
         [SerializeField] MinMaxCurve sizeCurve = 1f;
         [SerializeField] bool colorEnabled;
@@ -361,25 +302,14 @@ namespace UnityEngine
         [SerializeField] bool trailsEnabled;
         [SerializeField] MinMaxGradient trailColorOverLifetime = Color.white, trailColorOverTrail = Color.white;
 
-        // AddComponent: a particle system always comes with its renderer, and plays on awake.
+        // AddComponent: a particle system always comes with its renderer.
         internal override void OnAttached()
         {
             if (GetComponent<ParticleSystemRenderer>() == null) gameObject.AddComponent<ParticleSystemRenderer>();
-            if (playOnAwake) playing = true;
         }
 
-        public bool isPlaying => playing;
-
-        public void Play() => Play(true);
-        public void Play(bool withChildren) { foreach (var system in Systems(withChildren)) system.playing = true; }
-        public void Stop() => Stop(true);
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
-        {
-            foreach (var system in Systems(withChildren)) system.playing = false;
-        }
-
-        IEnumerable<ParticleSystem> Systems(bool withChildren) =>
-            withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
+        public void Play() { }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
 
         public MainModule main => new MainModule(this);
         public ShapeModule shape => new ShapeModule(this);
@@ -393,7 +323,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             internal MainModule(ParticleSystem system) { s = system; }
-            public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
             public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
             public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
             public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; }
@@ -405,7 +334,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             internal ShapeModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.shapeEnabled; set => s.shapeEnabled = value; }
             public ParticleSystemShapeType shapeType { get => s.shapeType; set => s.shapeType = value; }
             public float radius { get => s.shapeRadius; set => s.shapeRadius = value; }
         }
@@ -414,7 +342,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             internal EmissionModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.emissionEnabled; set => s.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
         }
 
@@ -424,9 +351,7 @@ namespace UnityEngine
             internal VelocityOverLifetimeModule(ParticleSystem system) { s = system; }
             public bool enabled { get => s.velocityEnabled; set => s.velocityEnabled = value; }
             public ParticleSystemSimulationSpace space { get => s.velocitySpace; set => s.velocitySpace = value; }
-            public MinMaxCurve x { get => s.velocityX; set => s.velocityX = value; }
             public MinMaxCurve y { get => s.velocityY; set => s.velocityY = value; }
-            public MinMaxCurve z { get => s.velocityZ; set => s.velocityZ = value; }
         }
 
         public struct SizeOverLifetimeModule
@@ -441,7 +366,7 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             internal ColorOverLifetimeModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.colorEnabled; set => s.colorEnabled = value; }
+            public bool enabled => s.colorEnabled;
             public MinMaxGradient color { get => s.colorOverLifetimeColor; set => s.colorOverLifetimeColor = value; }
         }
 
@@ -449,21 +374,19 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             internal TrailModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.trailsEnabled; set => s.trailsEnabled = value; }
+            public bool enabled => s.trailsEnabled;
             public MinMaxGradient colorOverLifetime { get => s.trailColorOverLifetime; set => s.trailColorOverLifetime = value; }
             public MinMaxGradient colorOverTrail { get => s.trailColorOverTrail; set => s.trailColorOverTrail = value; }
         }
 
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode;
             public float constant;
             public float curveMultiplier;
             public AnimationCurve curve;
 
             public MinMaxCurve(float constant)
             {
-                mode = ParticleSystemCurveMode.Constant;
                 this.constant = constant;
                 curveMultiplier = 0f;
                 curve = null;
@@ -471,40 +394,30 @@ namespace UnityEngine
 
             public MinMaxCurve(float multiplier, AnimationCurve curve)
             {
-                mode = ParticleSystemCurveMode.Curve;
                 constant = 0f;
                 curveMultiplier = multiplier;
                 this.curve = curve;
             }
-
-            public float Evaluate(float time) =>
-                mode == ParticleSystemCurveMode.Curve && curve != null ? curveMultiplier * curve.Evaluate(time) : constant;
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public struct MinMaxGradient
         {
-            public ParticleSystemGradientMode mode;
             public Color color;
             public Gradient gradient; // null unless made from a gradient
 
             public MinMaxGradient(Color color)
             {
-                mode = ParticleSystemGradientMode.Color;
                 this.color = color;
                 gradient = null;
             }
 
             public MinMaxGradient(Gradient gradient)
             {
-                mode = ParticleSystemGradientMode.Gradient;
                 color = Color.white;
                 this.gradient = gradient;
             }
-
-            public Color Evaluate(float time) =>
-                mode == ParticleSystemGradientMode.Gradient && gradient != null ? gradient.Evaluate(time) : color;
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);

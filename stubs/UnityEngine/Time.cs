@@ -15,8 +15,6 @@ namespace UnityEngine
 
         public static float realtimeSinceStartup => (float)Now;
 
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)

@@ -46,17 +46,7 @@ namespace UnityEngine
         // Ignores the skew that rotated parents would add.
         public Vector3 lossyScale => parentTransform == null ? m_LocalScale : Vector3.Scale(parentTransform.lossyScale, m_LocalScale);
 
-        public Vector3 up => rotation * Vector3.up;
-
-        public Vector3 right => rotation * Vector3.right;
-
-        public Vector3 forward => rotation * Vector3.forward;
-
-        public Transform parent
-        {
-            get { return parentTransform; }
-            set { SetParent(value, true); }
-        }
+        public Transform parent => parentTransform;
 
         public int childCount => children.Count;
 
@@ -78,8 +68,6 @@ namespace UnityEngine
 
         static Vector3 Divide(Vector3 a, Vector3 b)
             => new Vector3(b.x == 0f ? 0f : a.x / b.x, b.y == 0f ? 0f : a.y / b.y, b.z == 0f ? 0f : a.z / b.z);
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -115,14 +103,14 @@ namespace UnityEngine
             else if (wasActive && !active) GameObject.Deactivate(attachedObject);
         }
 
-        // Links without messageMethods and without changing local values.
+        // Links without messages and without changing local values.
         internal void Attach(Transform p)
         {
             parentTransform = p;
             p.children.Add(this);
         }
 
-        // Unlinks from the parent, keeping the world pose, without messageMethods.
+        // Unlinks from the parent, keeping the world pose, without messages.
         internal void Detach()
         {
             if (parentTransform == null) return;

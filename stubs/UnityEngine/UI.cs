@@ -43,7 +43,6 @@ namespace UnityEngine.UI
     {
         [SerializeField] Color graphicColor = Color.white;
         public bool raycastTarget = true;
-        public Material material;
 
         public Color color
         {
@@ -95,7 +94,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable = true;
     }
 
     public class Image : MaskableGraphic

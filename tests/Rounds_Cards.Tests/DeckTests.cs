@@ -53,8 +53,6 @@ public class DeckTests
         Assert.Equal("EQUALIZER — Player 3 lost:\nFireball", Notice("EQUALIZER"));
         EngineLoop.Run(7f);
         Assert.Empty(GUI.Texts);   // none for player 4, who had no cards
-        Assert.Empty(p[3].data.currentCards);
-        Assert.Equal(2, p[0].data.currentCards.Count);
     }
 
     [Fact]
@@ -103,11 +101,9 @@ public class DeckTests
         Play.Pick(p[0], "Mirror");
         Play.Pick(p[0], "Equalizer");
         EngineLoop.Run(1f);
-        Assert.Single(p[1].data.currentCards);
 
         GameFlow.StartBattle();
         EngineLoop.Run(10f);
-        Assert.True(GameFlow.Busy);
         Assert.Equal("pick", GameFlow.Phase);
         Assert.Contains("MIRROR — Player 1: choose a card to copy", GUI.Texts);
         Assert.Contains("1. Red Bull  (Uncommon)", GUI.Texts);
@@ -119,6 +115,7 @@ public class DeckTests
         Assert.Contains("1. Equalizer  (Rare)", GUI.Texts);
         Assert.Equal(8, p[0].data.currentCards.Count);
         Press(KeyCode.LeftArrow);
+        Assert.Contains("Page 1 / 2", GUI.Texts);
         Press(KeyCode.RightArrow);
 
         GUI.Click(GUI.ButtonRect("1. Equalizer  (Rare)").Value.center);

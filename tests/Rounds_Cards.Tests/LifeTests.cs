@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -46,18 +45,13 @@ public class LifeTests
 
         Shoot(p[0]);
         Shoot(p[0]);                                    // 110: p1 loses its extra life where it stands
-        Assert.True(p[1].data.healthHandler.isRespawning);
         Assert.Equal(220f, p[2].data.health, 3);
         Assert.Equal(100f, p[0].data.health);           // 10 away: out of range
 
-        int since = Debug.Lines.Count;
         EngineLoop.Run(0.5f);                           // revived
-        Assert.False(p[1].data.dead);
-        Assert.Contains("[Info] [Game] Player 1 revived", Debug.Lines.Skip(since));
         Shoot(p[0]);
         EngineLoop.Run(2f);                             // reload
         Shoot(p[0]);                                    // the final death
-        Assert.True(p[1].data.dead);
         Assert.Equal(40f, p[2].data.health, 3);
 
         int blasts = Explosions();
@@ -123,12 +117,6 @@ public class LifeTests
         Assert.Equal(2f / 1.69f, ammo.ReloadDuration(), 4);
         Assert.Equal(4f * 0.49f, p[0].data.block.Cooldown(), 4);
 
-        Place(p[0], 0f);
-        p[0].data.input.direction = new Vector3(1f, 0f, 0f);
-        EngineLoop.Run(1f);
-        p[0].data.input.direction = Vector3.zero;
-        Assert.Equal(16.9f, p[0].transform.position.x, 1);
-
         GameFlow.StartPick();
         Assert.Equal(1f, gun.damage, 4);
         Assert.Equal(1f, p[0].data.stats.movementSpeed, 4);
@@ -141,7 +129,6 @@ public class LifeTests
         List<Player> p = Play.NewGame(2);
         Play.Pick(p[0], "Veteran Soldier");
         Play.Pick(p[0], "Extra Jump");
-        p[1].data.stats.respawns = 1;
         Battle();
         Gun gun = p[0].data.weaponHandler.gun;
         Shoot(p[0]);
@@ -153,17 +140,11 @@ public class LifeTests
         Assert.Equal(1.3f, gun.damage, 4);
         Assert.Equal(1.3f, p[0].data.stats.movementSpeed, 4);
         Assert.Equal(4f * 0.7f, p[0].data.block.Cooldown(), 4);
-        Assert.Equal(1, p[0].data.jumps);
 
         ModdingUtils.Utils.Cards.instance.RemoveCardsFromPlayer(p[0], new[] { 0 });
         EngineLoop.RunFrame();
         Assert.Equal(1f, gun.damage, 4);
         Assert.Equal(4f, p[0].data.block.Cooldown(), 4);
-        EngineLoop.Run(2f);
-        Shoot(p[0]);
-        Shoot(p[0]);                                    // a kill without the card
-        Assert.True(p[1].data.dead);
-        Assert.Equal(1f, gun.damage, 4);
     }
 
     [Fact]

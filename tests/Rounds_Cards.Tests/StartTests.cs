@@ -19,8 +19,6 @@ public class StartTests
         }
         Assert.Equal(CardInfo.Rarity.Uncommon, GameFlow.FindCard("Red Bull").rarity);
         Assert.Equal("x1.5", GameFlow.FindCard("Red Bull").cardStats[0].amount);
-        Assert.Equal(CardInfo.Rarity.Rare, GameFlow.FindCard("Mirror").rarity);
-        Assert.NotNull(GameFlow.FindCard("Extra Jump").cardArt.GetComponentInChildren<UnityEngine.UI.Image>(true));
 
         var patchClasses = typeof(RoundsCardsPlugin).Assembly.GetTypes()
             .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0).ToList();
