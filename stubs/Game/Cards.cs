@@ -66,17 +66,8 @@ public class ApplyCardStats : MonoBehaviour
         {
             stats.movementSpeed *= cardStats.movementSpeed;
             stats.jump *= cardStats.jump;
-            stats.lifeSteal += cardStats.lifeSteal;
-            stats.secondsToTakeDamageOver += cardStats.secondsToTakeDamageOver;
-            stats.respawns += cardStats.respawns;
-            stats.remainingRespawns += cardStats.respawns;
             stats.numberOfJumps += cardStats.numberOfJumps;
             data.jumps += cardStats.numberOfJumps;
-            if (cardStats.AddObjectToPlayer != null)
-            {
-                GameObject added = Instantiate(cardStats.AddObjectToPlayer, player.transform);
-                added.transform.localPosition = Vector3.zero;
-            }
         }
 
         Block cardBlock = GetComponent<Block>();
@@ -84,15 +75,6 @@ public class ApplyCardStats : MonoBehaviour
         {
             block.cdMultiplier *= cardBlock.cdMultiplier;
             block.cdAdd += cardBlock.cdAdd;
-            block.healing += cardBlock.healing;
-            block.forceToAdd += cardBlock.forceToAdd;
-            block.forceToAddUp += cardBlock.forceToAddUp;
-            block.additionalBlocks += cardBlock.additionalBlocks;
-            if (cardBlock.objectsToSpawn != null)
-            {
-                if (block.objectsToSpawn == null) block.objectsToSpawn = new List<GameObject>();
-                block.objectsToSpawn.AddRange(cardBlock.objectsToSpawn);
-            }
         }
 
         CardInfo card = GetComponent<CardInfo>();

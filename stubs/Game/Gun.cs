@@ -228,31 +228,19 @@ public class Gun : MonoBehaviour
     }
 
     /// <summary>
-    /// Stand-in helper for ApplyCardStats: adds a card template's Gun values to this gun (multipliers
-    /// multiply, additions add, numberOfProjectiles adds card - 1, a set colour replaces, objectsToSpawn
-    /// appended) and its ammo to this gun's GunAmmo.maxAmmo (at least 1).
+    /// Stand-in helper for ApplyCardStats: adds the Gun values that cards set in SetupCard to this gun
+    /// (multipliers multiply, additions add, a set colour replaces) and the card's ammo to this gun's
+    /// GunAmmo.maxAmmo (at least 1).
     /// </summary>
     internal void ApplyCard(Gun card)
     {
-        damage *= card.damage; bulletDamageMultiplier *= card.bulletDamageMultiplier;
-        attackSpeed *= card.attackSpeed; defaultCooldown *= card.defaultCooldown;
-        projectileSpeed *= card.projectileSpeed; multiplySpread *= card.multiplySpread;
-        projectileSize *= card.projectileSize; knockback *= card.knockback;
-        recoil *= card.recoil; bodyRecoil *= card.bodyRecoil;
-        spread += card.spread; evenSpread += card.evenSpread; percentageDamage += card.percentageDamage;
-        slow += card.slow; explodeNearEnemyDamage += card.explodeNearEnemyDamage;
-        explodeNearEnemyRange += card.explodeNearEnemyRange; timeBetweenBullets += card.timeBetweenBullets;
+        damage *= card.damage;
+        attackSpeed *= card.attackSpeed;
+        projectileSpeed *= card.projectileSpeed;
+        multiplySpread *= card.multiplySpread;
         reloadTimeAdd += card.reloadTimeAdd;
-        numberOfProjectiles += card.numberOfProjectiles - 1;
-        bursts += card.bursts; reflects += card.reflects; ammo += card.ammo;
+        ammo += card.ammo;
         if (card.projectileColor.a > 0f) projectileColor = card.projectileColor;
-        useCharge |= card.useCharge;
-        if (card.objectsToSpawn != null && card.objectsToSpawn.Length > 0)
-        {
-            var all = new List<ObjectsToSpawn>(objectsToSpawn ?? new ObjectsToSpawn[0]);
-            all.AddRange(card.objectsToSpawn);
-            objectsToSpawn = all.ToArray();
-        }
         GunAmmo gunAmmo = GetComponentInChildren<GunAmmo>(true);
         if (gunAmmo != null && card.ammo != 0) gunAmmo.AddMaxAmmo(card.ammo);
     }
