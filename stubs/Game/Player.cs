@@ -83,7 +83,7 @@ public class HealthHandler : Damagable
 {
     public const float RespawnDelay = 0.5f;
 
-    public float regeneration;                 // health per second
+    public float regeneration;
     public Action reviveAction;
     public bool isRespawning;
     public SoundEvent soundBounce = new SoundEvent("Bounce");
@@ -95,12 +95,6 @@ public class HealthHandler : Damagable
     private CharacterData Data
     {
         get { return data != null ? data : (data = GetComponent<CharacterData>()); }
-    }
-
-    private void Update()
-    {
-        if (regeneration > 0f && !Data.dead && Data.isPlaying && Data.health < Data.maxHealth)
-            Data.health = Mathf.Min(Data.maxHealth, Data.health + regeneration * Time.deltaTime);
     }
 
     public void CallTakeDamage(Vector2 damage, Vector2 position, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true)
@@ -122,12 +116,6 @@ public class HealthHandler : Damagable
         d.health = Mathf.Max(0f, d.health - amount);
         Debug.Log("[Game] " + gameObject.name + " took " + Fmt(amount) + " damage"
             + (damagingPlayer != null ? " from Player " + damagingPlayer.playerID : "") + " (" + Fmt(d.health) + "/" + Fmt(d.maxHealth) + ")");
-        if (damagingPlayer != null && damagingPlayer.data != null && damagingPlayer.data != d && damagingPlayer.data.stats != null
-            && damagingPlayer.data.stats.lifeSteal > 0f && !damagingPlayer.data.dead)
-        {
-            CharacterData thief = damagingPlayer.data;
-            thief.health = Mathf.Min(thief.maxHealth, thief.health + amount * thief.stats.lifeSteal);
-        }
         if (d.health > 0f || !lethal) return;
         string method = d.stats != null && d.stats.remainingRespawns > 0 ? "RPCA_Die_Phoenix" : "RPCA_Die";
         if (d.view != null) d.view.RPC(method, RpcTarget.All, damage);
@@ -204,12 +192,12 @@ public class CharacterStatModifiers : MonoBehaviour
 {
     public float movementSpeed = 1f;            // multiplier
     public float jump = 1f;                     // multiplier
-    public float lifeSteal;                     // share of damage dealt healed
+    public float lifeSteal;
     public float secondsToTakeDamageOver;       // kept; the stand-in deals damage at once
     public int respawns;                        // extra lives per round
     public int numberOfJumps;                   // extra jumps (added to data.jumps)
     public int remainingRespawns;
-    public GameObject AddObjectToPlayer;        // a card's object that is added to the player when taken
+    public GameObject AddObjectToPlayer;
 
     public void ResetStats()
     {
