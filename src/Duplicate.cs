@@ -32,8 +32,7 @@ public class Duplicate : CustomCard
     public override void OnReassignCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData characterData, HealthHandler healthHandler, Gravity gravity, Block block, CharacterStatModifiers characterStats) { OnAddCard(player, gun, gunAmmo, characterData, healthHandler, gravity, block, characterStats); }
     public override void OnRemoveCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData characterData, HealthHandler healthHandler, Gravity gravity, Block block, CharacterStatModifiers characterStats)
     {
-        DuplicateEffect effect = player.GetComponent<DuplicateEffect>();
-        if (effect != null) effect.Clear();
+        // The effect's Update removes the newest clones beyond the Duplicate cards still held.
     }
 }
 

@@ -244,17 +244,21 @@ public class BlockingTests
         EngineLoop.Run(4f);
         Block(p[0]);
         EngineLoop.RunFrame();
-        Assert.Single(Object.FindObjectsOfType<DuplicateClone>());
+        DuplicateClone older = Object.FindObjectsOfType<DuplicateClone>().Single();
         Play.Pick(p[0], "Duplicate");
         EngineLoop.Run(4f);
         Block(p[0]);
         EngineLoop.RunFrame();
         Assert.Equal(2, Object.FindObjectsOfType<DuplicateClone>().Length);
 
-        // Losing a card removes the copies; so does the owner's death.
+        // Losing one of two cards removes the newest copy, losing the last removes the other; so does the owner's death.
         ModdingUtils.Utils.Cards.instance.RemoveCardsFromPlayer(p[0], new[] { 1 });
         EngineLoop.RunFrame();
+        Assert.Same(older, Object.FindObjectsOfType<DuplicateClone>().Single());
+        ModdingUtils.Utils.Cards.instance.RemoveCardsFromPlayer(p[0], new[] { 0 });
+        EngineLoop.RunFrame();
         Assert.Empty(Object.FindObjectsOfType<DuplicateClone>());
+        Play.Pick(p[0], "Duplicate");
         EngineLoop.Run(4f);
         Block(p[0]);
         EngineLoop.RunFrame();
