@@ -11,7 +11,7 @@ public sealed class FireballArea : MonoBehaviour
     private bool authority;
     private HashSet<Player> burned;
     private Material material;
-    private float remaining = 3f;
+    private float remaining = Fireball.BurnDuration;
 
     internal static void Spawn(Player owner, Vector3 position, float radius, float damage, bool authority, HashSet<Player> burned)
     {

@@ -46,7 +46,7 @@ internal static class LastResortDeathPatch
 
             // Explosion damage scales with the held gun; for example gun damage 0.55 and
             // multiplier 2 gives 110.
-            float damage = Mathf.Max(0f, 100f * gun.damage * gun.bulletDamageMultiplier);
+            float damage = Mathf.Max(0f, LastResort.BaseExplosionDamage * gun.damage * gun.bulletDamageMultiplier);
             if (damage <= 0f)
                 return;
 
