@@ -177,11 +177,11 @@ internal static class DuplicateBurstPatch
         {
             // Putting the clone's own health handler in the projectile's hit list keeps the bullet
             // from damaging the clone that fired it; the check avoids adding it twice.
-            List<HealthHandler> hit_info = AccessTools.Field(typeof(ProjectileHit), "playersHit")
+            List<HealthHandler> playersHit = AccessTools.Field(typeof(ProjectileHit), "playersHit")
                 .GetValue(hit) as List<HealthHandler>;
-            if (!hit_info.Contains(clone.Data.healthHandler))
+            if (!playersHit.Contains(clone.Data.healthHandler))
             {
-                hit_info.Add(clone.Data.healthHandler);
+                playersHit.Add(clone.Data.healthHandler);
             }
         }
 

@@ -160,11 +160,11 @@ internal static class SignalInterferenceVisual {
         Debug.LogError("[Lost Cards] Signal Interference: Static field visual unavailable.");
         // Fallback when the template cannot be built: a 64-point world-radius circle drawn
         // directly on the field object.
-        var line2 = root.AddComponent<LineRenderer>(); line2.useWorldSpace = false; line2.loop = true; line2.positionCount = 64; line2.widthMultiplier = 0.08f; line2.startColor = line2.endColor = Blue;
+        var ring = root.AddComponent<LineRenderer>(); ring.useWorldSpace = false; ring.loop = true; ring.positionCount = 64; ring.widthMultiplier = 0.08f; ring.startColor = ring.endColor = Blue;
         // The material is created per field, so SignalVisualMaterial destroys it along with the
         // object.
-        var material = new Material(Shader.Find("Sprites/Default")); line2.sharedMaterial = material; root.AddComponent<SignalVisualMaterial>().Material = material;
-        for (int index = 0; index < 64; index++) { float angle = index * Mathf.PI * 2f / 64f; line2.SetPosition(index, new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * radius); }
+        var material = new Material(Shader.Find("Sprites/Default")); ring.sharedMaterial = material; root.AddComponent<SignalVisualMaterial>().Material = material;
+        for (int index = 0; index < 64; index++) { float angle = index * Mathf.PI * 2f / 64f; ring.SetPosition(index, new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * radius); }
     }
 }
 public sealed class SignalVisualMaterial : MonoBehaviour { internal Material Material; private void OnDestroy() { if (Material != null) { UnityEngine.Object.Destroy(Material); } } }
