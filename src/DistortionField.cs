@@ -121,9 +121,9 @@ internal static class DistortionSlowdown
 [HarmonyPatch(typeof(MoveTransform), "Update")]
 internal static class DistortionAuraMovementPatch
 {
-    private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+    private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
-        System.Reflection.FieldInfo speed = AccessTools.Field(typeof(MoveTransform), "simulationSpeed");
+        Reflection.FieldInfo speed = AccessTools.Field(typeof(MoveTransform), "simulationSpeed");
         Reflection.MethodInfo scale = AccessTools.Method(typeof(DistortionAuraEffect), nameof(DistortionAuraEffect.ScaleSimulationSpeed));
         int matches = 0;
         foreach (CodeInstruction instruction in instructions)

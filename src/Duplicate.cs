@@ -16,7 +16,7 @@ public class Duplicate : CustomCard
     protected override string GetDescription() { return "Block to spawn a fragile copy of yourself."; }
     protected override CardInfo.Rarity GetRarity() { return CardInfo.Rarity.Rare; }
     protected override CardThemeColor.CardThemeColorType GetTheme() { return CardThemeColor.CardThemeColorType.TechWhite; }
-    protected override UnityEngine.GameObject GetCardArt() { return AnimatedCardArt.GetArt("Duplicate"); }
+    protected override GameObject GetCardArt() { return AnimatedCardArt.GetArt("Duplicate"); }
     protected override CardInfoStat[] GetStats() { return new CardInfoStat[0]; }
 
     public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData characterData, HealthHandler healthHandler, Gravity gravity, Block block, CharacterStatModifiers characterStats)
@@ -90,7 +90,7 @@ public sealed class DuplicateEffect : MonoBehaviour
     public static void Spawn(int ownerId, int viewId, Vector3 position)
     {
         // A view ID already in use means this clone exists here, so a repeated call is ignored.
-        if (PhotonView.Find(viewId) != null) return; // already spawned on this machine
+        if (PhotonView.Find(viewId) != null) return;
         Player player = PlayerManager.instance.players.Find(candidate => candidate != null && candidate.playerID == ownerId);
         if (!CombatCardEffects.IsAlive(player)) return;
         DuplicateEffect effect = player.GetComponent<DuplicateEffect>();

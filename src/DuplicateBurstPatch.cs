@@ -76,7 +76,6 @@ internal static class DuplicateBurstPatch
                 instruction.operand = replacement;
             }
             yield return instruction;
-            replacement = null;
         }
 
         // Three RPC sends and three offline calls are expected; any other count means the burst

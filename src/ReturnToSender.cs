@@ -94,7 +94,7 @@ public class ReturnToSender : CustomCard
             if (!local && (view == null || !view.IsMine))
                 continue;
 
-            Vector2 velocity = (Vector2)(owner.transform.position - bullet.transform.position);
+            Vector2 velocity = owner.transform.position - bullet.transform.position;
             // If the bullet sits on its owner, aiming back is undefined, so it reverses its
             // current path.
             if (velocity.sqrMagnitude < 0.0001f)

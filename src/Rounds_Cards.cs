@@ -260,7 +260,7 @@ public class GambleEffect : MonoBehaviour
         Scale(() => block.forceToAddUp, value => block.forceToAddUp = value, factor);
         Count(() => block.additionalBlocks, value => block.additionalBlocks = value, factor, 0);
 
-        Debug.Log("[Rounds Cards] Gamble: player " + data.player.playerID.ToString() + (won ? " won! Stats x2." : " lost. Stats x0.5."));
+        Debug.Log("[Rounds Cards] Gamble: player " + data.player.playerID + (won ? " won! Stats x2." : " lost. Stats x0.5."));
     }
 
     private void Scale(Func<float> getter, Action<float> setter, float factor)

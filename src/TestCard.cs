@@ -1,7 +1,6 @@
 using UnboundLib.Cards;
 using UnityEngine;
 using UnityEngine.UI;
-using System.Linq;
 
 public class TestCard : CustomCard
 {
@@ -36,10 +35,6 @@ public class TestCard : CustomCard
     protected override GameObject GetCardArt()
     {
         return AnimatedCardArt.GetArt("StickyBombs");
-    }
-    protected override GameObject GetCardBase()
-    {
-        return base.GetCardBase();
     }
     public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData characterData, HealthHandler healthHandler, Gravity gravity, Block block, CharacterStatModifiers characterStats)
     {
@@ -94,13 +89,13 @@ public static class StickyCardArt
         root.pivot = Vector2.one * 0.5f;
         root.sizeDelta = new Vector2(350f, 350f);
 
-        GameObject artwork = new GameObject("Artwork", typeof(RectTransform), typeof(UnityEngine.UI.Image));
+        GameObject artwork = new GameObject("Artwork", typeof(RectTransform), typeof(Image));
         artwork.transform.SetParent(cachedArt.transform, false);
         RectTransform imageRect = (RectTransform)artwork.transform;
         imageRect.anchorMin = Vector2.zero;
         imageRect.anchorMax = Vector2.one;
         imageRect.sizeDelta = Vector2.zero;
-        UnityEngine.UI.Image image = artwork.GetComponent<UnityEngine.UI.Image>();
+        Image image = artwork.GetComponent<Image>();
         image.sprite = sprite;
         image.preserveAspect = true;
         image.raycastTarget = false;
@@ -129,7 +124,7 @@ public static class StickyCardArt
                 texture.name = "Sticky Artwork";
                 texture.wrapMode = TextureWrapMode.Clamp;
                 texture.filterMode = FilterMode.Bilinear;
-                if (!UnityEngine.ImageConversion.LoadImage(texture, memoryStream.ToArray(), true))
+                if (!ImageConversion.LoadImage(texture, memoryStream.ToArray(), true))
                 {
                     UnityEngine.Object.Destroy(texture);
                     throw new System.InvalidOperationException("Could not decode Sticky artwork PNG.");
@@ -204,7 +199,7 @@ public static class StickyExplosion
     {
         if (explosionPrefab == null)
         {
-            if (warnedMissingPrefab == false)
+            if (!warnedMissingPrefab)
             {
                 UnityEngine.Debug.LogError("[Rounds Cards] Sticky: Explosive bullet explosion prefab not found.");
                 warnedMissingPrefab = true;

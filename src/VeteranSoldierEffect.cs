@@ -124,7 +124,7 @@ public sealed class VeteranSoldierEffect : MonoBehaviour
 [HarmonyPatch]
 internal static class VeteranSoldierResetPatch
 {
-    private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+    private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
     {
         yield return AccessTools.Method(typeof(Gun), "ResetStats");
         yield return AccessTools.Method(typeof(Block), "ResetStats");
